@@ -99,6 +99,7 @@ namespace Device.Graph
 				{"Offline", "Offline"},
 				{"OffWork", "Off work"},
 				{"OutOfOffice", "Out of office"},
+				{"BusyOrOor", "Out of office"},
 				{"Presenting", "Presenting"},
 				{"Traveling", "Traveling"},
 				{"UrgentInterruptionsOnly", "Urgent interruptions only"},
@@ -124,7 +125,7 @@ namespace Device.Graph
 			_connectGraph = connectGraph;
 		}
 
-		internal string BaseUrl => Branding.Graph.UseBeta.Value ? "https://graph.microsoft.com/beta" : "https://graph.microsoft.com/v1.0";
+		internal static string BaseUrl => Branding.Graph.GraphUrl.Value + (Branding.Graph.UseBeta.Value ? "/beta" : "/v1.0");
 
         public Task UpdateHookState(HookState hookState)
         {
@@ -151,7 +152,7 @@ namespace Device.Graph
 						// setPresence uses a separate app-only token from the client credentials
 						// flow against the user's tenant, not the delegated token of the Graph
 						// client.
-						var tokenResp = JObject.Parse(await httpClient.PostContentForResultAsString($"https://login.microsoftonline.com/{tenantId}/oauth2/v2.0/token", new FormUrlEncodedContent(body)));
+						var tokenResp = JObject.Parse(await httpClient.PostContentForResultAsString($"{Branding.Graph.LoginUrl.Value}/{tenantId}/oauth2/v2.0/token", new FormUrlEncodedContent(body)));
 
 						var headers = new Dictionary<string, string>()
 						{
@@ -730,7 +731,7 @@ namespace Device.Graph
 
 				// The call is handed to the desktop app via its URI scheme; no Call object is
 				// returned, as the websocket events create it later.
-				Process.Start($"msteams:/l/call/0/0?users=4:{Uri.EscapeDataString(dialString)}");
+				Process.Start(new ProcessStartInfo($"msteams:/l/call/0/0?users=4:{Uri.EscapeDataString(dialString)}") { UseShellExecute = true });
 
 				return Task.FromResult<Call>(null);
 			}
@@ -768,8 +769,6 @@ namespace Device.Graph
 						{
 							// Priority ajust fix
 							availability = Availability.BusyOrOor;
-							// BusyOrOor.ToString() is looked up as an activity key, so this text
-							// resolves only if the enum name matches a key of the map.
 							stringAvailability = ActivityToStringMap.GetValueOrDefault(Availability.BusyOrOor.ToString());
 						}
 						else
@@ -895,7 +894,7 @@ namespace Device.Graph
 					}
 
 					// An activity missing from the text map falls back to the raw activity string.
-					if (stringAvailability == string.Empty)
+					if (stringAvailability.IsNullOrEmpty())
 						stringAvailability = pres.Activity;
 
 					var info = new Dictionary<string, object>

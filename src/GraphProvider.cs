@@ -92,7 +92,7 @@ namespace Device.Graph
                 new HttpClientLoggingHandler2(handler,
                     rq => DataLogger.Log(Tag, DataDirection.TX, rq),
                     rp => DataLogger.Log(Tag, DataDirection.RX, rp)));
-            var graph = new GraphServiceClient(httpClient, authProvider);
+            var graph = new GraphServiceClient(httpClient, authProvider, GraphDevice.BaseUrl);
 
             // The token is fetched before the Graph request and then stored as a permanent access
             // token on the credentials.
