@@ -55,6 +55,7 @@ while ((line = Console.ReadLine()) != null)
             case "me":
                 var mine = await peers.FetchMyAvailability();
                 Console.WriteLine($"Availability: {mine.Availability} \"{mine.Text}\"; profile: {Describe(await peers.FetchMyProfile())}");
+                Console.WriteLine($"Supported: {string.Join(", ", peers.SupportedAvailabilities)}; caps: {string.Join(", ", peers.Caps)}");
                 break;
             case "peers":
                 foreach (var peer in await peers.FetchPeers())
@@ -92,7 +93,7 @@ while ((line = Console.ReadLine()) != null)
     }
     catch (Exception e)
     {
-        Console.WriteLine("Failed: " + e);
+        Console.WriteLine("Failed: " + e.Message);
     }
 }
 await device.Unload(false);

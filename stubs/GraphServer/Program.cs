@@ -65,7 +65,7 @@ app.MapGet("/{tenantId}/oauth2/v2.0/authorize", (HttpRequest request) =>
     var user = FindUser(query["login_hint"]) ?? FindUser((string?)data["signIn"]);
     var code = Guid.NewGuid().ToString("N");
     codes[code] = (string)user!["id"]!;
-    string Encode(string? value) => WebUtility.HtmlEncode(value);
+    string? Encode(string? value) => WebUtility.HtmlEncode(value);
     return Results.Content($"<html><body onload=\"document.forms[0].submit()\">\n<form method=\"post\" action=\"{Encode(query["redirect_uri"])}\">\n" +
         $"<input type=\"hidden\" name=\"code\" value=\"{code}\"/>\n<input type=\"hidden\" name=\"state\" value=\"{Encode(query["state"])}\"/>\n</form></body></html>\n", "text/html");
 });
@@ -73,12 +73,12 @@ app.MapGet("/{tenantId}/oauth2/v2.0/authorize", (HttpRequest request) =>
 app.MapPost("/{tenantId}/oauth2/v2.0/token", async (HttpRequest request) =>
 {
     var form = await request.ReadFormAsync();
-    var app = data["app"]!;
+    var client = data["app"]!;
     string? userId = null;
     switch ((string?)form["grant_type"])
     {
         case "client_credentials":
-            if (form["client_id"] != (string?)app["clientId"] || form["client_secret"] != (string?)app["clientSecret"])
+            if (form["client_id"] != (string?)client["clientId"] || form["client_secret"] != (string?)client["clientSecret"])
                 return Results.Json(new { error = "invalid_client", error_description = "Unknown client or secret." }, statusCode: 401);
             return Results.Json(new { token_type = "Bearer", access_token = Issue(""), expires_in = 3600 });
         case "authorization_code":

@@ -18,12 +18,12 @@ namespace UC.Common.Logging
     // Writes to the file that UC_LOG names, else to device-graph.log in the temp folder.
     public static class Logger
     {
-        private static readonly string Path = Environment.GetEnvironmentVariable("UC_LOG") ?? System.IO.Path.Combine(System.IO.Path.GetTempPath(), "device-graph.log");
+        private static readonly string LogPath = Environment.GetEnvironmentVariable("UC_LOG") ?? Path.Combine(Path.GetTempPath(), "device-graph.log");
 
         public static void Write(string line)
         {
-            lock (Path)
-                File.AppendAllText(Path, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
+            lock (LogPath)
+                File.AppendAllText(LogPath, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
         }
 
         public static void Warning(string message) => Write("WARN " + message);
