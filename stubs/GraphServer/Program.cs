@@ -114,8 +114,9 @@ graph.MapPost("/users/{id}/presence/setPresence", (string id, JsonObject body) =
 {
     if (FindUser(id) is not { } user)
         return NotFound();
-    Presence(user)["availability"] = (string?)body["availability"];
-    Presence(user)["activity"] = (string?)body["activity"];
+    var presence = Presence(user);
+    presence["availability"] = (string?)body["availability"];
+    presence["activity"] = (string?)body["activity"];
     return Results.Ok();
 });
 graph.MapGet("/chats/{id}/members", (string id) => data["chats"]![id] is { } members ? Results.Json(new { value = members }) : NotFound());

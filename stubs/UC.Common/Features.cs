@@ -41,7 +41,7 @@ namespace UC.Common.Device.Features
         public Contact Caller { get; set; }
         public Contact Called { get; set; }
         public Contact[] Participants { get; set; }
-        public CallDirection Direction { get; set; }
+        public CallDirection? Direction { get; set; }
         public object Data { get; set; }
     }
 
@@ -83,7 +83,7 @@ namespace UC.Common.Device.Features
             Caller = info.Caller ?? Caller;
             Called = info.Called ?? Called;
             Participants = info.Participants ?? Participants;
-            Direction = info.Direction;
+            Direction = info.Direction ?? Direction;
             Data = info.Data ?? Data;
         }
     }
