@@ -327,7 +327,7 @@ namespace Device.Graph
 					{
 						MessageHandler = dto =>
 						{
-							_telephonyFeature.ProcessCall(dto);
+							_telephonyFeature?.ProcessCall(dto);
 						}
 					};
 
@@ -529,7 +529,7 @@ namespace Device.Graph
 					if (meetingThreadId != null)
 					{
 						var members = await Device.Connection.ReaderLockForResult(async d => await d.Client.Chats[meetingThreadId].Members.GetAsync(), suppressErrors: true);
-						foreach (var member in members.Value)
+						foreach (var member in (members?.Value).ToEnumerableWithNullCheck())
 						{
 							dynamic memberD = member;
 							var p = Device.CreateContact(new ContactInfo($"sip:{memberD.Email}", member.DisplayName, member.Id));
@@ -620,9 +620,9 @@ namespace Device.Graph
 						}, UpdateCallAction.None);
 					}
 				}
-				catch (Exception)
+				catch (Exception e)
 				{
-
+					Logger.Exception(e);
 				}
 				finally
 				{
