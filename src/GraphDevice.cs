@@ -28,7 +28,6 @@ using UC.Common.Misc;
 using UC.Common.Networking;
 using UC.Common.Storage;
 using UC.Common.Utils;
-using BaseGraphServiceClient = Microsoft.Graph.Beta.BaseGraphServiceClient;
 
 namespace Device.Graph
 {
