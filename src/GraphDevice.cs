@@ -261,7 +261,7 @@ namespace Device.Graph
 				var tokenService = new TokenService(_tokenCacheProvider);
 
 				var graph = new GraphServiceClient(
-				    UC.Common.Networking.HttpClientFactory.Default.CreateHttpClient(
+				    HttpClientFactory.Default.CreateHttpClient(
 				        innerHandler => new HttpClientLoggingHandler2(
 				            innerHandler: innerHandler,
 				            requestLogger: rq => DataLogger.Log(DeviceType.ToString(), DataDirection.TX, rq),
@@ -270,7 +270,7 @@ namespace Device.Graph
 				    ),
 					tokenService, BaseUrl);
 
-				Microsoft.Identity.Client.AuthenticationResult auth = null;
+				AuthenticationResult auth = null;
 				try
 				{
 					auth = await tokenService.GetAuth();
@@ -392,7 +392,7 @@ namespace Device.Graph
 
 		private class GraphConnectionObject : IDisposable
 		{
-			public Microsoft.Graph.Beta.GraphServiceClient Client { get; }
+			public GraphServiceClient Client { get; }
 
 			public AvailabilityPair MyAvailability { get; set; } = AvailabilityPair.None;
 			public TokenService TokenService { get; }
@@ -400,7 +400,7 @@ namespace Device.Graph
 
 			public bool InvalidPresence { get; }
 
-			public GraphConnectionObject(Microsoft.Graph.Beta.GraphServiceClient client, TokenService tokenService, GraphWsClient wsClient, bool invalidPresence)
+			public GraphConnectionObject(GraphServiceClient client, TokenService tokenService, GraphWsClient wsClient, bool invalidPresence)
 			{
 				Client = client;
 				TokenService = tokenService;
@@ -646,8 +646,7 @@ namespace Device.Graph
 				using (await _userLock.LockAsync(userId))
 				{
 					object user;
-					Tuple<object, DateTime> val;
-					if (_userCache.TryGetValue(userId, out val))
+					if (_userCache.TryGetValue(userId, out var val))
 					{
 						user = val.Item1;
 					}
@@ -853,10 +852,9 @@ namespace Device.Graph
 					}
 				}
 
-				await Task.WhenAll(GetMonitoredPeers(true).Select(s => UC.Common.Utils.TaskUtils.WaitSilent(async () =>
+				await Task.WhenAll(GetMonitoredPeers(true).Select(s => TaskUtils.WaitSilent(async () =>
 				{
-					var strAddress = default(string);
-					if (!TryGetAddress(s.ToPeer(this), out strAddress))
+					if (!TryGetAddress(s.ToPeer(this), out var strAddress))
 						return;
 					// Only peers already resolved by InnerMonitorPeer or FetchPeerProfile have a
 					// Graph id; others are skipped until then.
