@@ -246,7 +246,7 @@ namespace Device.Graph
 			});
 		}
 
-		private Task CreateConnectionIfNeeded(GraphStartupInfo i)
+		private Task CreateConnectionIfNeeded(GraphStartupInfo startupInfo)
 		{
 			return Connection.UpdateObject(async old =>
 			{
@@ -787,25 +787,25 @@ namespace Device.Graph
 				return users.Value.Select(CreatePeerFromUser).Where(w => !w.EmailAddress.IsNullOrEmpty()).ToArray();
 			}
 
-			private Peer CreatePeerFromUser(Microsoft.Graph.Beta.Models.User s)
+			private Peer CreatePeerFromUser(Microsoft.Graph.Beta.Models.User user)
 			{
 				var contact = Device.CreateContact(new ContactInfo
 				{
-					Tel = s.MobilePhone,
-					DisplayName = s.DisplayName,
-					FirstName = s.GivenName,
-					LastName = s.Surname,
+					Tel = user.MobilePhone,
+					DisplayName = user.DisplayName,
+					FirstName = user.GivenName,
+					LastName = user.Surname,
 					InternalInfo = new ContactInfo.InternalContactInfo
 					{
-						Department = s.Department,
-						Email = s.Mail,
-						Location = s.OfficeLocation,
-						ImAddress = s.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault()
+						Department = user.Department,
+						Email = user.Mail,
+						Location = user.OfficeLocation,
+						ImAddress = user.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault()
 					}
 				});
 
-				return new Peer(this, s.Id, contact,
-					s.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault(), s.Mail, false, null);
+				return new Peer(this, user.Id, contact,
+					user.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault(), user.Mail, false, null);
 			}
 
 			public override async Task<Peer[]> FetchPeers()

@@ -37,7 +37,7 @@ namespace Device.Graph
         private readonly IKeyValueStorageFactory _storageFactory;
 
         public string Id => "GraphProvider";
-        private string upn = "";
+        private string imAddress = "";
         private string name = "";
         private string department = "";
         private string tel = "";
@@ -53,7 +53,7 @@ namespace Device.Graph
 
             return Task.FromResult(new UserProfile
             {
-                UserId = upn,
+                UserId = imAddress,
                 Department = department,
                 InternalTel = tel,
                 ExternalTel = !ddi.IsNullOrEmpty() ? ddi : Branding.Current.TryGetStringOrDefault("GeneralDefaultCountryCodeString", "+1"),
@@ -119,7 +119,7 @@ namespace Device.Graph
             department = user.Department;
             // The chat address containing "@" becomes the profile user id; with no such address it
             // stays null.
-            upn = user.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault(f => f.Contains("@"));
+            imAddress = user.ImAddresses.ToEnumerableWithNullCheck().FirstOrDefault(f => f.Contains("@"));
             // The device username is the Graph object id, while the principal name is kept
             // separately for licensing.
             creds.Username = user.Id;
